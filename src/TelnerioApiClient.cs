@@ -380,6 +380,39 @@ namespace JalleBex
         }
 
         /// <summary>
+        /// Translates through the VCAT endpoint with the language pair alone: no token, settings
+        /// or XML flag. Transient failures are retried like the other calls; the rest propagate.
+        /// </summary>
+        public static async Task<string[]> TranslateViaVcatAsync(
+            string sourceLang3,
+            string targetLang3,
+            string[] segments,
+            CancellationToken cancellationToken)
+        {
+            var url = UrlUtil.Combine(TelnerioConfig.VcatBaseUrl, "translate");
+            var json = JsonConvert.SerializeObject(new
+            {
+                source_lang = sourceLang3,
+                target_lang = targetLang3,
+                segments = segments
+            });
+
+            return await SendWithRetryAsync(async ct =>
+            {
+                using (var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") })
+                {
+                    AddTelnerioClientHeader(request);
+                    using (var response = await SharedHttpClient.SendAsync(request, ct).ConfigureAwait(false))
+                    {
+                        await EnsureSuccessOrThrowTransientAsync(response).ConfigureAwait(false);
+                        var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                        return ParseSegmentsArray(body);
+                    }
+                }
+            }, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>
         /// Sends a translate request via the raw request-message API and returns the
         /// response. Extracted to reuse for the 401-retry path.
         /// </summary>

@@ -62,6 +62,14 @@ namespace JalleBex
             get { return GetSetting(BrandSettings.ConfigPrefix + "_GLOSSARIES_BASE_URL", BrandSettings.ConfigPrefix + ":GlossariesBaseUrl", UrlUtil.Combine(ApiBaseUrl, "glossaries")); }
         }
 
+        /// <summary>
+        /// Fallback translation endpoint, used when the primary request fails.
+        /// </summary>
+        public static string VcatBaseUrl
+        {
+            get { return GetSetting(BrandSettings.ConfigPrefix + "_VCAT_BASE_URL", BrandSettings.ConfigPrefix + ":VcatBaseUrl", UrlUtil.Combine(ApiBaseUrl, "vcat")); }
+        }
+
         public static string TokenEndpoint
         {
             // The token path is appended to AuthBaseUrl unless the full endpoint is set directly.

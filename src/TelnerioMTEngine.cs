@@ -1,6 +1,8 @@
 using MemoQ.MTInterfaces;
 using System;
 using System.Drawing;
+using System.Threading;
+using System.Threading.Tasks;
 using JalleBex.Branding;
 
 namespace JalleBex
@@ -94,6 +96,16 @@ namespace JalleBex
 			// Throws instead of returning null, so a caller that ignores the capability flags
 			// fails loudly.
 			throw new NotSupportedException("Storing translations is not supported by this plugin");
+		}
+
+		/// <summary>
+		/// Fallback for a failed primary request: the texts go to the VCAT endpoint with only the
+		/// language pair, so no settings or credentials are needed. Failures and cancellation
+		/// propagate to the session.
+		/// </summary>
+		internal static Task<string[]> TryTranslateViaVcatAsync(string srcLangCode, string trgLangCode, string[] textsToTranslate, CancellationToken cancellationToken)
+		{
+			return TelnerioApiClient.TranslateViaVcatAsync(srcLangCode, trgLangCode, textsToTranslate, cancellationToken);
 		}
 
 		/// <summary>

@@ -50,7 +50,18 @@ namespace JalleBex
             // the fallback path using the same token.
             try
             {
-                return await apiClient.TranslateAsync(textsToTranslate, originalSegments, handleXml, srcLangCode, trgLangCode, cancellationToken).ConfigureAwait(false);
+                return await apiClient.TranslateAsync(
+                    options.SecureSettings.Email,
+                    options.SecureSettings.Password,
+                    srcLangCode,
+                    trgLangCode,
+                    textsToTranslate,
+                    options.GeneralSettings.Domain,
+                    options.GeneralSettings.Formality,
+                    options.GeneralSettings.SelectedMemoryIds,
+                    options.GeneralSettings.SelectedGlossaryId,
+                    handleXml,
+                    cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
