@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -86,6 +87,24 @@ namespace JalleBex.Tests
     }
 
     /// <summary>
+    /// Sets an environment variable until disposed.
+    /// </summary>
+    internal sealed class EnvVar : IDisposable
+    {
+        private readonly string name;
+        private readonly string old;
+
+        public EnvVar(string name, string value)
+        {
+            this.name = name;
+            old = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        public void Dispose() => Environment.SetEnvironmentVariable(name, old);
+    }
+
+    /// <summary>
     /// The host's environment: resource strings come from Texts, and every call is recorded.
     /// </summary>
     internal sealed class TestEnvironment : IEnvironment2
@@ -100,6 +119,21 @@ namespace JalleBex.Tests
 
     internal static class Dialog
     {
+        /// <summary>
+        /// Every dialog runs on this one thread: Mono's WinForms posts async continuations to the
+        /// thread that first created a control.
+        /// </summary>
+        private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         public static T Get<T>(object form, string field) =>
             (T)form.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
@@ -107,7 +141,7 @@ namespace JalleBex.Tests
             form.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
 
         /// <summary>
-        /// Runs director.EditOptions on a UI thread and plays the steps against the dialog, one
+        /// Runs director.EditOptions on the UI thread and plays the steps against the dialog, one
         /// each tick once the one before returned true. Message boxes are answered OK and their
         /// captions are added to boxes.
         /// </summary>
@@ -115,35 +149,47 @@ namespace JalleBex.Tests
         {
             PluginSettings result = null;
             Exception error = null;
-            Thread thread = new Thread(() =>
+            using ManualResetEventSlim done = new ManualResetEventSlim();
+            UiThread.Add(() =>
             {
                 JalleBexDirector director = new JalleBexDirector { Environment = environment };
                 int step = 0;
+                bool busy = false;
                 DateTime deadline = DateTime.Now.AddSeconds(20);
-                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (s, e) =>
+                // Two timers: one answers message boxes while a step that opened one still runs on the
+                // other, which is not re-entered meanwhile.
+                System.Windows.Forms.Timer boxTimer = new System.Windows.Forms.Timer { Interval = 50 };
+                boxTimer.Tick += (s, e) =>
                 {
-                    Form[] open = Application.OpenForms.Cast<Form>().ToArray();
-                    TelnerioMTOptionsForm form = open.OfType<TelnerioMTOptionsForm>().FirstOrDefault();
-                    Form box = open.LastOrDefault(f => !(f is TelnerioMTOptionsForm));
-                    if (box != null)
+                    Form box = Application.OpenForms.Cast<Form>().LastOrDefault(f => !(f is TelnerioMTOptionsForm));
+                    if (box != null && box.DialogResult == DialogResult.None)
                     {
                         boxes.Add(box.Text);
                         box.DialogResult = DialogResult.OK;
                     }
-                    else if (form != null && form.Visible && step < steps.Length && steps[step](form))
-                        step++;
-                    else if (form != null && DateTime.Now > deadline)
-                        form.Close();
                 };
-                timer.Start();
+                System.Windows.Forms.Timer stepTimer = new System.Windows.Forms.Timer { Interval = 50 };
+                stepTimer.Tick += (s, e) =>
+                {
+                    TelnerioMTOptionsForm form = Application.OpenForms.OfType<TelnerioMTOptionsForm>().FirstOrDefault();
+                    if (busy || form == null || !form.Visible || Application.OpenForms.Count > 1)
+                        return;
+                    busy = true;
+                    if (step < steps.Length && steps[step](form))
+                        step++;
+                    else if (DateTime.Now > deadline)
+                        form.Close();
+                    busy = false;
+                };
+                boxTimer.Start();
+                stepTimer.Start();
                 try { result = director.EditOptions(null, settings); }
                 catch (Exception ex) { error = ex; }
-                timer.Dispose();
+                boxTimer.Dispose();
+                stepTimer.Dispose();
+                done.Set();
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            done.Wait();
             if (error != null)
                 throw error;
             return result;

@@ -82,5 +82,87 @@ namespace JalleBex.Tests
             Assert.Equal(new[] { "availability" }, environment.Calls);
             Assert.Equal(new[] { "Authorization" }, boxes);
         }
+
+        [Fact]
+        public void SavedSettingsAreShownUrlsUnlockAfterConfirmingAndHelpGoesToTheHost()
+        {
+            TelnerioMTOptions options = new TelnerioMTOptions(
+                new TelnerioMTGeneralSettings
+                {
+                    BaseApiUrl = "http://saved.test/api",
+                    SelectedOrganizationName = "Acme",
+                    SelectedOrganizationClientName = "acme",
+                    Domain = "legal",
+                    Formality = "informal",
+                    SelectedMemories = { new MemoryItem { Id = "m1", Name = "Mem" } },
+                    SelectedGlossary = new GlossaryItem { Id = "g1", DisplayName = "Glo" },
+                },
+                new TelnerioMTSecureSettings { Email = "anna@x.test", Password = "secret" });
+            TestEnvironment environment = new TestEnvironment();
+            List<string> boxes = new List<string>();
+            List<string> shown = new List<string>();
+
+            PluginSettings saved = Dialog.Run(environment, options.GetSerializedSettings(), boxes,
+                form =>
+                {
+                    TextBox api = Dialog.Get<TextBox>(form, "tbBaseApiUrl");
+                    shown.Add(string.Join("|", api.Text, Dialog.Get<TextBox>(form, "tbBaseAuthUrl").Text, Dialog.Get<TextBox>(form, "tbEmail").Text,
+                        Dialog.Get<ComboBox>(form, "cboOrganization").Text, Dialog.Get<ComboBox>(form, "cboDomain").Text, Dialog.Get<ComboBox>(form, "cboFormality").Text,
+                        Dialog.Get<CheckedListBox>(form, "lstMemories").CheckedItems[0], Dialog.Get<CheckedListBox>(form, "lstGlossaries").CheckedItems[0]));
+                    Button edit = Dialog.Get<Button>(form, "btnEditUrls");
+                    foreach (int click in new[] { 1, 2 })
+                    {
+                        shown.Add($"{api.ReadOnly} {edit.Text}");
+                        edit.PerformClick();
+                    }
+                    shown.Add($"{api.ReadOnly} {edit.Text}");
+                    Dialog.Get<Button>(form, "btnHelp").PerformClick();
+                    Dialog.Get<Button>(form, "btnOK").PerformClick();
+                    return true;
+                });
+
+            Assert.Equal(new[]
+            {
+                "http://saved.test/api|https://login.telnerio.example/realms/lmt|anna@x.test|Acme|legal|informal|Mem|Glo",
+                "True Edit", "False Lock", "True Edit"
+            }, shown);
+            Assert.Equal(new[] { "Change service URLs?" }, boxes);
+            Assert.Equal(new[] { "help telnerio-settings.html", "availability" }, environment.Calls);
+            TelnerioMTGeneralSettings general = new TelnerioMTOptions(saved).GeneralSettings;
+            Assert.Equal("acme|legal|informal|m1|g1", string.Join("|", general.SelectedOrganizationClientName, general.Domain, general.Formality,
+                general.SelectedMemoryIds.Single(), general.SelectedGlossaryId));
+        }
+
+        [Fact]
+        public void BlankPasswordWarnsRefusedLoginShowsTheErrorAndCancelKeepsTheSettings()
+        {
+            using FakeTelnerio server = new FakeTelnerio();
+            server.Reply = (path, auth, body) => (401, "");
+            PluginSettings settings = server.Options().GetSerializedSettings();
+            TestEnvironment environment = new TestEnvironment();
+            List<string> boxes = new List<string>();
+
+            PluginSettings result = Dialog.Run(environment, settings, boxes,
+                form =>
+                {
+                    Dialog.Get<TextBox>(form, "tbPassword").Text = "";
+                    Dialog.Call(form, "lnkAuthorize_LinkClicked", null, null);
+                    Dialog.Get<TextBox>(form, "tbPassword").Text = "wrong";
+                    Dialog.Call(form, "lnkAuthorize_LinkClicked", null, null);
+                    return true;
+                },
+                form =>
+                {
+                    if (boxes.Count < 2)
+                        return false;
+                    Dialog.Get<Button>(form, "btnCancel").PerformClick();
+                    return true;
+                });
+
+            Assert.Same(settings, result);
+            Assert.Equal(new[] { "Missing credentials", "Authorization error" }, boxes);
+            Assert.Single(server.Paths("/token"));
+            Assert.Empty(environment.Calls);
+        }
     }
 }
