@@ -64,6 +64,7 @@ namespace JalleBex
 
         /// <summary>
         /// Fallback translation endpoint, used when the primary request fails.
+        /// Override with env {ConfigPrefix}_VCAT_BASE_URL or appSetting {ConfigPrefix}:VcatBaseUrl.
         /// </summary>
         public static string VcatBaseUrl
         {
