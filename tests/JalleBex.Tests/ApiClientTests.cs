@@ -36,11 +36,11 @@ namespace JalleBex.Tests
             string[] result = await Translate(server, "a", "b", "c", "d", "e");
 
             Assert.Equal(new[] { "DE:a", "DE:b", "DE:c", "DE:d", "DE:e" }, result);
-            Assert.Equal(3, server.Paths("/translate").Count);
-            JObject payload = JObject.Parse(server.Paths("/translate")[0]);
+            Assert.Equal(3, server.BodiesTo("/translate").Count);
+            JObject payload = JObject.Parse(server.BodiesTo("/translate")[0]);
             Assert.Equal(new[] { "debug", "preserve_whitespace", "segments", "source_lang", "target_lang", "stream", "handle_xml" },
                 payload.Properties().Select(p => p.Name));
-            Assert.Single(server.Paths("/token"));
+            Assert.Single(server.BodiesTo("/token"));
         }
 
         [Fact]
@@ -50,7 +50,7 @@ namespace JalleBex.Tests
             TranslateStatuses(server, 401);
 
             Assert.Equal(new[] { "DE:a" }, await Translate(server, "a"));
-            Assert.Equal(2, server.Paths("/token").Count);
+            Assert.Equal(2, server.BodiesTo("/token").Count);
             Assert.NotEqual(server.Requests[1].Auth, server.Requests[3].Auth);
 
             TranslateStatuses(server, 401, 401);
@@ -64,15 +64,15 @@ namespace JalleBex.Tests
             using FakeTelnerio server = new FakeTelnerio();
             TranslateStatuses(server, 503, 408);
             Assert.Equal(new[] { "DE:a" }, await Translate(server, "a"));
-            Assert.Equal(3, server.Paths("/translate").Count);
+            Assert.Equal(3, server.BodiesTo("/translate").Count);
 
             TranslateStatuses(server, 500, 500, 500);
             var transient = await Assert.ThrowsAnyAsync<HttpRequestException>(() => Translate(server, "a"));
-            Assert.Equal(6, server.Paths("/translate").Count);
+            Assert.Equal(6, server.BodiesTo("/translate").Count);
 
             TranslateStatuses(server, 429);
             var error = await Assert.ThrowsAsync<TelnerioApiClient.TelnerioApiException>(() => Translate(server, "a"));
-            Assert.Equal(7, server.Paths("/translate").Count);
+            Assert.Equal(7, server.BodiesTo("/translate").Count);
             foreach (string message in new[] { transient.Message, error.Message })
             {
                 Assert.DoesNotContain("leaked", message);
@@ -130,7 +130,7 @@ namespace JalleBex.Tests
             Assert.Equal(refreshed, await service.GetAccessTokenAsync("a@x.test", "p", "c1", default));
             TelnerioTokenService.InvalidateForUser("a@x.test");
             Assert.NotEqual(refreshed, await service.GetAccessTokenAsync("a@x.test", "p", "c1", default));
-            Assert.Equal(6, server.Paths("/token").Count);
+            Assert.Equal(6, server.BodiesTo("/token").Count);
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace JalleBex.Tests
                 new TelnerioMTSecureSettings { Email = email, Password = password });
         }
 
-        public List<string> Paths(string suffix) => Requests.Where(r => r.Path.EndsWith(suffix)).Select(r => r.Body).ToList();
+        public List<string> BodiesTo(string suffix) => Requests.Where(r => r.Path.EndsWith(suffix)).Select(r => r.Body).ToList();
 
         public (int, string) DefaultReply(string path, string auth, string body)
         {

@@ -161,7 +161,7 @@ namespace JalleBex.Tests
 
             Assert.Same(settings, result);
             Assert.Equal(new[] { "Missing credentials", "Authorization error" }, boxes);
-            Assert.Single(server.Paths("/token"));
+            Assert.Single(server.BodiesTo("/token"));
             Assert.Empty(environment.Calls);
         }
     }

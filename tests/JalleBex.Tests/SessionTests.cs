@@ -48,7 +48,7 @@ namespace JalleBex.Tests
             Assert.Same(Open, results[0].Translation.ITags[0]);
             Assert.Equal("DE:a &lt; b", Xml(results[1]));
             Assert.All(results, r => Assert.Equal(1d, r.Confidence));
-            JObject payload = JObject.Parse(server.Paths("/processing/v2/translate").Single());
+            JObject payload = JObject.Parse(server.BodiesTo("/processing/v2/translate").Single());
             Assert.Equal("legal", (string)payload["style"]);
             Assert.Equal("formal", (string)payload["formality"]);
             Assert.Equal("m1", (string)payload["tm_ids"].Single());
