@@ -353,9 +353,8 @@ namespace JalleBex
                             await EnsureSuccessOrThrowTransientAsync(response).ConfigureAwait(false);
 
                             var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                            // Blank translations are filtered out of the parsed array, so
-                            // positions after a blank one can shift and the array can be shorter
-                            // than the batch.
+                            // Blank translations keep their place, so each one stays at its
+                            // segment's position.
                             return ParseSegmentsArray(body);
                         }
                         finally
@@ -622,7 +621,6 @@ namespace JalleBex
             var root = JObject.Parse(json);
             return (root["segments"] as JArray)?
                 .Select(t => t?.ToString())
-                .Where(s => !string.IsNullOrWhiteSpace(s))
                 .ToArray() ?? Array.Empty<string>();
         }
 

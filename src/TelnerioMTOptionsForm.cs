@@ -19,6 +19,7 @@ namespace JalleBex
         private readonly IEnvironment environment;
         private AuthorizationResult authorizationResult;
         private bool isPopulatingOrganizations;
+        private bool isLoadingInventory;
 
         private System.ComponentModel.IContainer components;
         private GroupBox grpUrls;
@@ -367,7 +368,9 @@ namespace JalleBex
                     authorizationResult.AvailableMemories,
                     authorizationResult.AvailableGlossaries);
 
-                btnOK.Enabled = true;
+                // While the organization's lists are still loading, OK waits for them: the
+                // organization handler enables it once they have arrived.
+                btnOK.Enabled = !isLoadingInventory;
 
                 // Show a success popup so the user has explicit feedback that
                 // the authorization round-trip completed.
@@ -376,7 +379,11 @@ namespace JalleBex
                 MessageBox.Show(this, successText, successCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
 
-            setControlsEnabledState(true);
+            // A pending inventory fetch enables the controls itself when it finishes.
+            if (!isLoadingInventory)
+            {
+                setControlsEnabledState(true);
+            }
         }
 
         /// <summary>
@@ -459,6 +466,7 @@ namespace JalleBex
 
             setControlsEnabledState(false);
             btnOK.Enabled = false;
+            isLoadingInventory = true;
             cboDomain.Items.Clear();
             cboDomain.Items.Add(String.Empty);
             lstMemories.Items.Clear();
@@ -513,6 +521,7 @@ namespace JalleBex
             }
             finally
             {
+                isLoadingInventory = false;
                 setControlsEnabledState(true);
             }
         }

@@ -84,6 +84,35 @@ namespace JalleBex.Tests
         }
 
         [Fact]
+        public void OkStaysDisabledWhenTheOrganizationListsFailToLoad()
+        {
+            using FakeTelnerio server = new FakeTelnerio();
+            server.Reply = (path, auth, body) => path.EndsWith("/clients")
+                ? (200, "[{\"organization_name\":\"Acme\",\"client_name\":\"acme\"}]")
+                : server.DefaultReply(path, auth, body);
+            List<string> boxes = new List<string>();
+            bool okEnabled = true;
+
+            Dialog.Run(new TestEnvironment(), server.Options().GetSerializedSettings(), boxes,
+                form =>
+                {
+                    Dialog.Call(form, "lnkAuthorize_LinkClicked", null, null);
+                    return true;
+                },
+                form =>
+                {
+                    if (boxes.Count < 2 || !Dialog.Get<LinkLabel>(form, "lnkAuthorize").Enabled)
+                        return false;
+                    okEnabled = Dialog.Get<Button>(form, "btnOK").Enabled;
+                    Dialog.Get<Button>(form, "btnCancel").PerformClick();
+                    return true;
+                });
+
+            Assert.Equal(new[] { "Authorization", "Authorization error" }, boxes.OrderBy(b => b.Length));
+            Assert.False(okEnabled);
+        }
+
+        [Fact]
         public void SavedSettingsAreShownUrlsUnlockAfterConfirmingAndHelpGoesToTheHost()
         {
             TelnerioMTOptions options = new TelnerioMTOptions(

@@ -58,14 +58,14 @@ namespace JalleBex.Tests
         }
 
         [Fact]
-        public void UnparsableReplyIsPlainTextAndMissingOneIsTheSourceCopy()
+        public void UnparsableReplyIsPlainTextBlankOneIsTheSourceCopyAndLaterOnesKeepTheirPlace()
         {
             using FakeTelnerio server = new FakeTelnerio();
             server.Reply = (path, auth, body) => path.EndsWith("/translate")
-                ? (200, "{\"segments\":[\"<b>kaputt\", \"\"]}")
+                ? (200, "{\"segments\":[\"<b>kaputt\", \"\", \"DE:drei\"]}")
                 : server.DefaultReply(path, auth, body);
 
-            TranslationResult[] results = Translate(server, server.Options(), new Segment("broken ", Open), new Segment("left ", Close));
+            TranslationResult[] results = Translate(server, server.Options(), new Segment("broken ", Open), new Segment("left ", Close), new Segment("three"));
 
             Assert.Equal("<b>kaputt", results[0].Translation.PlainText);
             Assert.Same(Open, results[0].Translation.ITags.Single());
@@ -73,6 +73,7 @@ namespace JalleBex.Tests
             Assert.Equal("left ", results[1].Translation.PlainText);
             Assert.Same(Close, results[1].Translation.ITags.Single());
             Assert.Equal(0d, results[1].Confidence);
+            Assert.Equal("DE:drei", Xml(results[2]));
             Assert.All(results, r => Assert.Null(r.Exception));
         }
 
