@@ -18,7 +18,7 @@ namespace JalleBex
         private readonly TelnerioTokenService _tokenService;
         private readonly TelnerioMTOptions _options;
         private readonly string _baseApiUrl;
-        private readonly string _apiBaseUrl;
+        private readonly string _processingBaseUrl;
         private readonly string _vectorSearchBaseUrl;
         private readonly string _glossariesBaseUrl;
         // One HttpClient is reused across the process so connections and TLS sessions are pooled.
@@ -132,13 +132,13 @@ namespace JalleBex
             _baseApiUrl   = string.IsNullOrWhiteSpace(options?.GeneralSettings?.BaseApiUrl)
                 ? TelnerioConfig.ApiBaseUrl
                 : options.GeneralSettings.BaseApiUrl.Trim();
-            _apiBaseUrl          = options?.GeneralSettings?.GetProcessingUrl() ?? TelnerioConfig.ProcessingBaseUrl;
+            _processingBaseUrl   = options?.GeneralSettings?.GetProcessingUrl() ?? TelnerioConfig.ProcessingBaseUrl;
             _vectorSearchBaseUrl = options?.GeneralSettings?.GetVectorSearchUrl() ?? TelnerioConfig.VectorSearchBaseUrl;
             _glossariesBaseUrl   = options?.GeneralSettings?.GetGlossariesUrl() ?? TelnerioConfig.GlossariesBaseUrl;
 
             // Force connection recycling so stale pooled sockets don't cause hangs.
             ApplyConnectionLease(_baseApiUrl);
-            ApplyConnectionLease(_apiBaseUrl);
+            ApplyConnectionLease(_processingBaseUrl);
             ApplyConnectionLease(_vectorSearchBaseUrl);
             ApplyConnectionLease(_glossariesBaseUrl);
             ApplyConnectionLease(tokenEndpoint);
@@ -196,7 +196,7 @@ namespace JalleBex
                 password,
                 GetEffectiveClientIdForBusinessCalls(),
                 cancellationToken).ConfigureAwait(false);
-            var url = UrlUtil.Combine(_apiBaseUrl, "v2/domains");
+            var url = UrlUtil.Combine(_processingBaseUrl, "v2/domains");
             return await GetJsonAsync(url, token, ParseDomains, cancellationToken).ConfigureAwait(false);
         }
 
@@ -283,7 +283,7 @@ namespace JalleBex
             // Null or blank ids are dropped. An empty result leads to tm_ids being omitted.
             var ids = translationMemoryIds?.Where(id => !string.IsNullOrWhiteSpace(id)).ToArray();
             var glossaryIds = string.IsNullOrWhiteSpace(glossaryId) ? null : new[] { glossaryId };
-            var translateUrl = UrlUtil.Combine(_apiBaseUrl, "v2/translate");
+            var translateUrl = UrlUtil.Combine(_processingBaseUrl, "v2/translate");
             // Null properties are left out of the JSON, so an empty domain, an "auto" or empty
             // formality, or no memories or glossary leave those fields out entirely.
             var jsonSettings = new JsonSerializerSettings
