@@ -309,7 +309,7 @@ namespace JalleBex
                     target_lang = targetLang3,
                     stream = false,
                     style = string.IsNullOrEmpty(domain) ? null : domain,
-                    formality = string.IsNullOrEmpty(formality) || formality == "auto" ? null : formality,
+                    formality = string.IsNullOrEmpty(formality) || formality == Formality.Auto ? null : formality,
                     tm_ids = ids != null && ids.Length > 0 ? ids : null,
                     terminology_ids = glossaryIds,
                     handle_xml = handleXml

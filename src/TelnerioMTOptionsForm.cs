@@ -556,7 +556,7 @@ namespace JalleBex
                 String selectedFormalityLabel = cboFormality.SelectedItem?.ToString();
                 // If nothing is selected, "auto" is stored instead of an empty value.
                 Options.GeneralSettings.Formality = String.IsNullOrEmpty(selectedFormalityLabel)
-                    ? "auto"
+                    ? Formality.Auto
                     : selectedFormalityLabel;
 
                 Options.GeneralSettings.SelectedMemories = new List<MemoryItem>();
