@@ -50,11 +50,10 @@ namespace JalleBex
                 }
             }
 
-            var client = new HttpClient
+            return new HttpClient
             {
                 Timeout = DefaultHttpTimeout
             };
-            return client;
         }
 
         /// <summary>
@@ -420,10 +419,9 @@ namespace JalleBex
         {
             // The request is not disposed on success. Only the failure path disposes it, and the
             // caller owns the response.
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
             var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
-                Content = content,
+                Content = new StringContent(json, Encoding.UTF8, "application/json"),
             };
             AddTelnerioClientHeader(request);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
